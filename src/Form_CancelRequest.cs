@@ -102,7 +102,7 @@ namespace VIES
         {
             List<string> arrParams = new List<string>();
 
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://ec.europa.eu/taxation_customs/vies/vatResponse.html");
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("VIES_URL") ?? "https://ec.europa.eu/taxation_customs/vies/vatResponse.html");
             req.Method = "POST";
             req.AllowAutoRedirect = false;
             req.ContentType = "application/x-www-form-urlencoded";
@@ -188,9 +188,9 @@ namespace VIES
             returnValue = mainString.Substring(startIndex + firstString.Length).Trim();
             // Find the last index.
             int endIndex = returnValue.IndexOf(lastString, StringComparison.InvariantCultureIgnoreCase);
-            // If the end marker is missing, or sits right at the start, the whole trimmed
-            // remainder is returned rather than an empty string.
-            if (endIndex <= 0)
+            // If the end marker is missing, the whole trimmed remainder is returned; if it sits
+            // right at the start, the value is empty.
+            if (endIndex < 0)
             {
                 return returnValue;
             }
