@@ -63,12 +63,7 @@ namespace VIES.Tests
         // Waits for the window with this title and sends it one key.
         private static void PressKey(string title, string key)
         {
-            ProcessStartInfo info = new ProcessStartInfo("timeout") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { "20", "xdotool", "search", "--sync", "--name", title })
-            {
-                info.ArgumentList.Add(arg);
-            }
-            Process search = Process.Start(info);
+            Process search = Process.Start(new ProcessStartInfo("timeout", new[] { "20", "xdotool", "search", "--sync", "--name", title }) { RedirectStandardOutput = true });
             string window = search.StandardOutput.ReadLine();
             search.WaitForExit();
             Assert.NotNull(window);
