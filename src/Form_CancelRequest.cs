@@ -77,7 +77,7 @@ namespace VIES
 
                 raspuns = GetResponseFromVIEW(_args[0], _args[1]);
 
-                // Both catch blocks below return text starting with "Eroare". Such results go to
+                // The catch blocks below return text starting with "Eroare". Such results go to
                 // vies.txt instead of the requested path, so the caller must check both files.
                 if (raspuns.StartsWith("Eroare"))
                 {
@@ -153,7 +153,15 @@ namespace VIES
 
             StreamReader sr = new StreamReader(httpResponse.GetResponseStream());
 
-            string res = sr.ReadToEnd();
+            string res;
+            try
+            {
+                res = sr.ReadToEnd();
+            }
+            catch (Exception msg)
+            {
+                return "Eroare:" + msg.Message;
+            }
             sr.Close();
             httpResponse.Close();
 

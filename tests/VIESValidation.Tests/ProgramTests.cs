@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -108,6 +109,26 @@ namespace VIES.Tests
             }
             Assert.StartsWith("Eroare:", File.ReadAllText(Path.Combine(folder, "vies.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "result.txt")));
+
+            // A connection that breaks while the page is being read is a service failure too.
+            string cut = NewFolder();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (Process process = Start(cut, "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", "RO", "12345678", Path.Combine(cut, "result.txt")))
+            {
+                Assert.True(listener.Server.Poll(30000000, SelectMode.SelectRead));
+                using (Socket client = listener.AcceptSocket())
+                {
+                    client.Receive(new byte[65536]);
+                    client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n<html>"));
+                    Thread.Sleep(500);
+                    client.LingerState = new LingerOption(true, 0);
+                }
+                Assert.True(process.WaitForExit(30000));
+            }
+            listener.Stop();
+            Assert.StartsWith("Eroare:", File.ReadAllText(Path.Combine(cut, "vies.txt")));
+            Assert.False(File.Exists(Path.Combine(cut, "result.txt")));
         }
 
         [Fact]
