@@ -75,7 +75,7 @@ namespace VIES
 
                 path = _args[2];
 
-                raspuns = GetResponseFromVIEW(_args[0], _args[1]);
+                raspuns = GetResponseFromVIES(_args[0], _args[1]);
 
                 // The catch blocks below return text starting with "Eroare". Such results go to
                 // vies.txt instead of the requested path, so the caller must check both files.
@@ -98,7 +98,7 @@ namespace VIES
         /// <param name="tara">codul tarii tertului</param>
         /// <param name="cod_fiscal">codul fiscal, fara prefixul tarii</param>
         /// <returns>string ce contine informatiile tertului</returns>
-        private string GetResponseFromVIEW(string tara, string cod_fiscal)
+        private string GetResponseFromVIES(string tara, string cod_fiscal)
         {
             List<string> arrParams = new List<string>();
 
