@@ -119,8 +119,8 @@ namespace VIES
             arrParams.Add("action=check");
             arrParams.Add("check=Verificare");
 
-            Encoding utf8 = Encoding.GetEncoding(1252);
-            byte[] postBytes = utf8.GetBytes(string.Join("&", arrParams.ToArray()));
+            Encoding encoding = Encoding.GetEncoding(1252);
+            byte[] postBytes = encoding.GetBytes(string.Join("&", arrParams.ToArray()));
             // ContentLength must be the encoded byte count, not the character count.
             req.ContentLength = postBytes.Length;
             // This timeout is in milliseconds and covers GetRequestStream and GetResponse.
